@@ -35,7 +35,7 @@ namespace ASCOM.DalroTix
         /// Looked up on each access rather than cached, so it always reflects the controller
         /// SharedResources holds now for this instance.
         /// </summary>
-        private DalroTix.Focuser Controller
+        private global::DalroTix.Focuser Controller
         {
             get { return SharedResources.GetGemini(InstanceID).FocusControllerInstance; }
         }
@@ -63,10 +63,9 @@ namespace ASCOM.DalroTix
             // Each driver object gets its own client id; Connected, Link and ForceHubDisconnect
             // act on this id alone, not on the whole hub.
             clientId = SharedResources.GetGeminiConnectionManager(InstanceID).GetNewClientId();
-            // Names are matched case-sensitively by Contains. GetTempCoeffName is not listed, so
-            // its case below is never reached, and SetTempCoeffValue is not listed either, so it
-            // is rejected as not implemented.
-            GeminiSupportedActions = new List<string> { {"HomeDevice"}, {"CenterDevice"}, {"GetDeviceNickname"}, {"SetDeviceNickname"}, {"GetTempCoeffValue"}, {"SetTempCoeffValue"}, {"GetSelectedTempCompMode"}, {"SetTempCompMode"}, {"GetTempComp"}, {"SetTempComp"}, {"SetTempCoeffName"}, {"GetDeviceType"}, {"SetDeviceType"}, {"GetBacklashCompSteps"}, {"SetBacklashCompSteps"}, {"GetBacklashCompEnabled"}, {"SetBacklashCompEnabled"}, {"GetFirmwareVersion"}, {"GetCOMPortName"}, {"ForceHubDisconnect"}, {"GetConnectionType"}, {"SetTempCompAtStart"}, {"GetTempCompAtStart"}, {"SetTempOffset"}, {"GetTempOffset"}, {"GetInOutKeypad"}, {"ResetToDefaults"}, {"Reboot"}, { "GetIsHomed"}, { "GetIsHoming" }, { "GetLED" }, { "SetLED" } }; ;
+            // Names are matched case-sensitively by Contains; every listed name has a case in
+            // Action.
+            GeminiSupportedActions = new List<string> { {"HomeDevice"}, {"CenterDevice"}, {"GetDeviceNickname"}, {"SetDeviceNickname"}, {"GetTempCoeffValue"}, {"SetTempCoeffValue"}, {"GetSelectedTempCompMode"}, {"SetTempCompMode"}, {"GetTempComp"}, {"SetTempComp"}, {"GetTempCoeffName"}, {"SetTempCoeffName"}, {"GetDeviceType"}, {"SetDeviceType"}, {"GetBacklashCompSteps"}, {"SetBacklashCompSteps"}, {"GetBacklashCompEnabled"}, {"SetBacklashCompEnabled"}, {"GetFirmwareVersion"}, {"GetCOMPortName"}, {"ForceHubDisconnect"}, {"GetConnectionType"}, {"SetTempCompAtStart"}, {"GetTempCompAtStart"}, {"SetTempOffset"}, {"GetTempOffset"}, {"GetInOutKeypad"}, {"ResetToDefaults"}, {"Reboot"}, { "GetIsHomed"}, { "GetIsHoming" }, { "GetLED" }, { "SetLED" } }; ;
         }
 
         #endregion
@@ -309,6 +308,20 @@ namespace ASCOM.DalroTix
                     retVal = SharedResources.GetCOMPort(InstanceID);
                     break;
 
+                case "GetTempOffset":
+                    retVal = SharedResources.GetTemperatureOffset(InstanceID).ToString(CultureInfo.InvariantCulture);
+                    break;
+
+                case "SetTempOffset":
+                    // Stored for every later driver object, and used by this one from now on.
+                    TemperatureOffset = double.Parse(actionParameters, CultureInfo.InvariantCulture);
+                    SharedResources.SetTemperatureOffset(InstanceID, TemperatureOffset);
+                    break;
+
+                case "GetConnectionType":
+                    retVal = SharedResources.GetGeminiConnectionManager(InstanceID).HubController.IsSerial ? "Serial" : "TCP";
+                    break;
+
                 case "GetInOutKeypad":
                     retVal = Controller.RemoteInOutControllerDetected.ToString();
                     break;
@@ -353,6 +366,10 @@ namespace ASCOM.DalroTix
 
         private void EnsureConnected()
         {
+            if (!Connected)
+            {
+                throw new NotConnectedException("Operation cannot be completed. Device is not connected.");
+            }
         }
 
         /// <inheritdoc />

@@ -30,7 +30,7 @@ namespace ASCOM.DalroTix
         private readonly int InstanceID;
         private readonly string ProgID = "ASCOM.GarroNor.Rotator";
 
-        private DalroTix.Rotator Controller
+        private global::DalroTix.Rotator Controller
         {
             get
             {

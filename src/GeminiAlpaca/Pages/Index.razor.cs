@@ -4,12 +4,13 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using Optec;
-using Optec.Gemini;
+using DalroTix;
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Linq.Expressions;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
@@ -634,6 +635,21 @@ namespace GeminiAlpaca.Pages
         private IEnumerable<ConnectionDetials> GetIPsForGeminiHost(string netbiosName, int port)
         {
             List<ConnectionDetials> detials = new List<ConnectionDetials>();
+
+            try
+            {
+                // One endpoint per IPv4 address of the name; a name that does not resolve gives none.
+                foreach (IPAddress address in Dns.GetHostAddresses(netbiosName))
+                {
+                    if (address.AddressFamily == AddressFamily.InterNetwork)
+                    {
+                        detials.Add(new ConnectionDetials(address.ToString(), port));
+                    }
+                }
+            }
+            catch (SocketException)
+            {
+            }
 
             return detials;
         }

@@ -1,0 +1,74 @@
+using ASCOM.DalroTix;
+using Blazored.Toast;
+using Bunit;
+using DalroTix;
+using Microsoft.Extensions.DependencyInjection;
+using System.Linq;
+using System.Net;
+using Xunit;
+using Index = GeminiAlpaca.Pages.Index;
+
+namespace GeminiAlpaca.Tests
+{
+    /// <summary>The connection page against the hub stand-in.</summary>
+    [Collection("hub")]
+    public class IndexPageTests : BunitContext
+    {
+        public IndexPageTests()
+        {
+            Services.AddBlazoredToast();
+        }
+
+        [Fact]
+        public void PageFindsConnectsShowsStatusSetsLedHomesAndDisconnects()
+        {
+            HubController hub = SharedResources.GetGeminiConnectionManager(0).HubController;
+            IRenderedComponent<Index> page = Render<Index>();
+            Assert.Contains(HubFixture.Endpoint, page.FindAll("select")[1].TextContent);
+
+            page.FindAll("input[type=checkbox]")[1].Change(true);
+            Button(page, "Connect").Click();
+            Assert.Contains("Firmware Version: 4.2.0", page.Markup);
+            Assert.Equal(HubFixture.Endpoint, SharedResources.GetConnectionString(0));
+
+            page.Find("#LEDBrightness").Change("75");
+            page.Find("#set_brightness").Click();
+            Assert.Equal(75, hub.HubConfiguration.LedBrightness);
+
+            Button(page, "Home Focuser").Click();
+            Assert.Contains("Focuser Homing", page.Markup);
+            page.WaitForAssertion(() => Assert.Contains("Focuser Homed", page.Markup), System.TimeSpan.FromSeconds(5));
+
+            Button(page, "Disconnect").Click();
+            Assert.False(hub.IsOpen);
+            Assert.Contains("gray", page.Find("#circle").GetAttribute("style"));
+        }
+
+        [Fact]
+        public void FailedConnectShowsAnErrorToast()
+        {
+            IRenderedComponent<BlazoredToasts> toasts = Render<BlazoredToasts>();
+            MicrochipUdpDiscovery.Address = IPAddress.Parse("127.0.0.2");
+            try
+            {
+                IRenderedComponent<Index> page = Render<Index>();
+                Assert.Contains("None Found", page.FindAll("select")[1].TextContent);
+
+                page.FindAll("input[type=checkbox]")[0].Change(true);
+                page.FindAll("select")[0].Change("/dev/ttyGeminiMissing");
+                Button(page, "Connect").Click();
+                toasts.WaitForAssertion(() => Assert.Contains("Error connecting", toasts.Markup));
+                Assert.Equal("Connect", Button(page, "Connect").TextContent);
+            }
+            finally
+            {
+                MicrochipUdpDiscovery.Address = IPAddress.Loopback;
+            }
+        }
+
+        private static AngleSharp.Dom.IElement Button(IRenderedComponent<Index> page, string text)
+        {
+            return page.FindAll("button").First(button => button.TextContent == text);
+        }
+    }
+}

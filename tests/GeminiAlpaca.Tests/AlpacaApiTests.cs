@@ -57,6 +57,8 @@ namespace GeminiAlpaca.Tests
         [Fact]
         public void RotatorSyncsMovesAndKeepsItsOffset()
         {
+            Assert.Equal("Gemini Rotator", Get(Rotator + "name").GetString());
+            Assert.Equal(0x400, Reply(client.PutAsync(Rotator + "commandstring", Form("Command=X"))).GetProperty("ErrorNumber").GetInt32());
             Put(Rotator + "connected", "Connected=true");
             Put(Rotator + "sync", "Position=100");
             Assert.Equal(100, Get(Rotator + "position").GetDouble(), 2);

@@ -38,6 +38,10 @@ namespace GeminiAlpaca.Tests
             Button(page, "Home Focuser").Click();
             Assert.Contains("Focuser Homing", page.Markup);
             page.WaitForAssertion(() => Assert.Contains("Focuser Homed", page.Markup), System.TimeSpan.FromSeconds(5));
+            Button(page, "Home Rotator").Click();
+            Assert.Contains("Rotator Homing", page.Markup);
+            page.WaitForAssertion(() => Assert.DoesNotContain("Rotator Homing", page.Markup), System.TimeSpan.FromSeconds(5));
+            Assert.Contains("Rotator Homed", page.Markup);
 
             Button(page, "Disconnect").Click();
             Assert.False(hub.IsOpen);

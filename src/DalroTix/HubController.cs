@@ -58,8 +58,8 @@ namespace DalroTix
                 {
                     int colon = Endpoint.LastIndexOf(':');
                     TcpClient client = new TcpClient { ReceiveTimeout = 2000, SendTimeout = 2000 };
-                    connection = client;
                     client.Connect(Endpoint.Substring(0, colon), int.Parse(Endpoint.Substring(colon + 1), CultureInfo.InvariantCulture));
+                    connection = client;
                     stream = client.GetStream();
                 }
 

@@ -57,8 +57,8 @@ namespace ASCOM.DalroTix
             }
 
             Program.Logger.LogInformation($"Constructing new instance {InstanceID} of Gemini ASCOM Focuser");
-            // Read once at construction, so a stored offset changed later is not seen by this
-            // object until a new one is made.
+            // Read once at construction, so a stored offset changed later by another object is
+            // not seen by this one until a new one is made.
             TemperatureOffset = SharedResources.GetTemperatureOffset(InstanceID);
             // Each driver object gets its own client id; Connected, Link and ForceHubDisconnect
             // act on this id alone, not on the whole hub.

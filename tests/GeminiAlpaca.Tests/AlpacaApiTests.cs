@@ -65,11 +65,16 @@ namespace GeminiAlpaca.Tests
             Put(Rotator + "moveabsolute", "Position=130.5");
             HubFixture.WaitUntil(() => !Get(Rotator + "ismoving").GetBoolean());
             Assert.Equal(130.5, Get(Rotator + "position").GetDouble(), 2);
-            Assert.Equal(Get(Rotator + "targetposition").GetDouble(), Get(Rotator + "mechanicalposition").GetDouble(), 2);
+            Assert.Equal(130.5, Get(Rotator + "targetposition").GetDouble(), 2);
 
             // A restarted program starts with no offset and reads it back from the profile.
             ASCOM.DalroTix.SharedResources.GetGemini(0).RotatorControllerInstance.SkyPAOffset = 0;
             Assert.Equal(130.5, new ASCOM.DalroTix.Rotator().Position, 2);
+
+            // Mechanical 30.5 moved by -30.8 wraps to 359.7, which is 99.7 in the sky.
+            Put(Rotator + "move", "Position=-30.8");
+            Assert.Equal(99.7, Get(Rotator + "targetposition").GetDouble(), 2);
+            Put(Rotator + "halt", "ClientTransactionID=3");
 
             Put(Rotator + "reverse", "Reverse=true");
             Assert.True(Get(Rotator + "reverse").GetBoolean());

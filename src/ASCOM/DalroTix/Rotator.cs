@@ -368,8 +368,8 @@ namespace ASCOM.DalroTix
             get
             {
                 // The controller reports angles in thousandths of a degree, so 123456 means
-                // 123.456 degrees.
-                return (float)(Controller.CurrentStatus.TargetPositionInInstPA / 1000.0);
+                // 123.456 degrees. The sky offset is added as in Position.
+                return ((float)(Controller.CurrentStatus.TargetPositionInInstPA / 1000.0) + Controller.SkyPAOffset + 360.0f) % 360.0f;
             }
         }
 
@@ -383,9 +383,9 @@ namespace ASCOM.DalroTix
             if (pos < 0.0)
             {
                 // Adding 3,600,000, a multiple of 360, makes a negative angle positive before %,
-                // so -10 becomes 350. In float at this magnitude the result is rounded to a few
-                // thousandths of a degree.
-                return (1000.0f * 3600.0f + pos) % 360.0f;
+                // so -10 becomes 350. The sum is taken in double, which keeps the thousandths at
+                // this magnitude.
+                return (float)((1000.0 * 3600.0 + pos) % 360.0);
             }
 
             return pos;

@@ -30,8 +30,8 @@ namespace GeminiAlpaca.Tests
 
             page.FindAll("input[type=checkbox]")[1].Change(true);
             Button(page, "Connect").Click();
+            page.WaitForAssertion(() => Assert.Contains("Firmware Version: 4.2.0", page.Markup));
             Settle(page);
-            Assert.Contains("Firmware Version: 4.2.0", page.Markup);
             Assert.Equal(HubFixture.Endpoint, SharedResources.GetConnectionString(0));
 
             page.Find("#LEDBrightness").Change("75");
@@ -44,8 +44,8 @@ namespace GeminiAlpaca.Tests
             Settle(page);
 
             Button(page, "Disconnect").Click();
+            page.WaitForAssertion(() => Assert.Contains("gray", page.Find("#circle").GetAttribute("style")));
             Assert.False(hub.IsOpen);
-            Assert.Contains("gray", page.Find("#circle").GetAttribute("style"));
         }
 
         [Fact]
@@ -62,7 +62,7 @@ namespace GeminiAlpaca.Tests
                 page.FindAll("select")[0].Change("/dev/ttyGeminiMissing");
                 Button(page, "Connect").Click();
                 toasts.WaitForAssertion(() => Assert.Contains("Error connecting", toasts.Markup));
-                Assert.Equal("Connect", Button(page, "Connect").TextContent);
+                page.WaitForAssertion(() => Assert.Equal("Connect", page.Find("button").TextContent));
             }
             finally
             {

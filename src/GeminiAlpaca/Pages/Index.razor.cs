@@ -282,6 +282,8 @@ namespace GeminiAlpaca.Pages
                 // Disables both connect controls and switches the button text to "Connecting" for
                 // the duration. The finally block re-enables them even if an error is shown.
                 DuringConnect = true;
+                // Lets the page render that state before the connect blocks its context.
+                await Task.Yield();
 
                 if (SharedResources.GetGeminiConnectionManager(0).HubController.IsOpen)
                 {
@@ -589,7 +591,7 @@ namespace GeminiAlpaca.Pages
                 }
 
                 // The mode flag changes only when the saved string matches an entry in a list.
-                // Otherwise the first entry is preselected and the mode is left as it was.
+                // Otherwise the first entry shown is preselected and the mode is left as it was.
                 if (ComPorts.Contains(currentSetting))
                 {
                     SelectedComPorts = currentSetting;
@@ -597,7 +599,7 @@ namespace GeminiAlpaca.Pages
                 }
                 else if(ComPorts.Any())
                 {
-                    SelectedComPorts = ComPorts.First();                    
+                    SelectedComPorts = ComPorts.FirstOrDefault(port => !port.Contains("ttyAMA0")) ?? string.Empty;
                 }
 
                 // Checked after serial, so if the saved string matches a network entry, Ethernet

@@ -65,7 +65,7 @@ namespace ASCOM.DalroTix
             clientId = SharedResources.GetGeminiConnectionManager(InstanceID).GetNewClientId();
             // Names are matched case-sensitively by Contains; every listed name has a case in
             // Action.
-            GeminiSupportedActions = new List<string> { {"HomeDevice"}, {"CenterDevice"}, {"GetDeviceNickname"}, {"SetDeviceNickname"}, {"GetTempCoeffValue"}, {"SetTempCoeffValue"}, {"GetSelectedTempCompMode"}, {"SetTempCompMode"}, {"GetTempComp"}, {"SetTempComp"}, {"GetTempCoeffName"}, {"SetTempCoeffName"}, {"GetDeviceType"}, {"SetDeviceType"}, {"GetBacklashCompSteps"}, {"SetBacklashCompSteps"}, {"GetBacklashCompEnabled"}, {"SetBacklashCompEnabled"}, {"GetFirmwareVersion"}, {"GetCOMPortName"}, {"ForceHubDisconnect"}, {"GetConnectionType"}, {"SetTempCompAtStart"}, {"GetTempCompAtStart"}, {"SetTempOffset"}, {"GetTempOffset"}, {"GetInOutKeypad"}, {"ResetToDefaults"}, {"Reboot"}, { "GetIsHomed"}, { "GetIsHoming" }, { "GetLED" }, { "SetLED" } }; ;
+            GeminiSupportedActions = new List<string> { "HomeDevice", "CenterDevice", "GetDeviceNickname", "SetDeviceNickname", "GetTempCoeffValue", "SetTempCoeffValue", "GetSelectedTempCompMode", "SetTempCompMode", "GetTempComp", "SetTempComp", "GetTempCoeffName", "SetTempCoeffName", "GetDeviceType", "SetDeviceType", "GetBacklashCompSteps", "SetBacklashCompSteps", "GetBacklashCompEnabled", "SetBacklashCompEnabled", "GetFirmwareVersion", "GetCOMPortName", "ForceHubDisconnect", "GetConnectionType", "SetTempCompAtStart", "GetTempCompAtStart", "SetTempOffset", "GetTempOffset", "GetInOutKeypad", "ResetToDefaults", "Reboot", "GetIsHomed", "GetIsHoming", "GetLED", "SetLED" };
         }
 
         #endregion
@@ -133,8 +133,7 @@ namespace ASCOM.DalroTix
                             throw new InvalidValueException("action GetTempCoeffValue index parameter", name.ToString(CultureInfo.InvariantCulture), "'A' through 'E'");
                         }
 
-                        int coefficientValue = coefficients[index];
-                        retVal = coefficientValue.ToString(CultureInfo.InvariantCulture);
+                        retVal = coefficients[index].ToString(CultureInfo.InvariantCulture);
                     }
                     catch (Exception e)
                     {
@@ -155,29 +154,25 @@ namespace ASCOM.DalroTix
                     }
 
                     char letter = parameterArray[0][0];
-                    int value2;
+                    int coefficientValue;
 
-                    if (!int.TryParse(parameterArray[1], out value2))
+                    if (!int.TryParse(parameterArray[1], out coefficientValue))
                     {
                         throw new DriverException("The SetTempCoeffvalue action expects a valid integer for its second parameter. " + parameterArray[1] + " was received");
                     }
 
-                    Controller.SetTemperatureCompensationCoefficient(letter, value2);
+                    Controller.SetTemperatureCompensationCoefficient(letter, coefficientValue);
 
                     break;
 
                 case "GetBacklashCompSteps":
-                    int num = Controller.BacklashCompensationSteps;
-                    retVal = num.ToString(CultureInfo.InvariantCulture);
+                    retVal = Controller.BacklashCompensationSteps.ToString(CultureInfo.InvariantCulture);
                     break;
 
                 case "SetBacklashCompSteps":
-                    int value;
-
                     // Int32.Parse throws FormatException or OverflowException on bad input; the
                     // value is not range-checked before reaching the controller.
-                    value = Int32.Parse(actionParameters);
-                    Controller.SetBacklashCompensationSteps(value);
+                    Controller.SetBacklashCompensationSteps(Int32.Parse(actionParameters));
                     break;
 
                 case "GetBacklashCompEnabled":
@@ -251,15 +246,13 @@ namespace ASCOM.DalroTix
                     break;
 
                 case "GetSelectedTempCompMode":
-                    char mode = Controller.TemperatureCompensationMode;
-                    retVal = mode.ToString(CultureInfo.InvariantCulture);
+                    retVal = Controller.TemperatureCompensationMode.ToString(CultureInfo.InvariantCulture);
                     break;
 
                 case "SetTempCompMode":
                     // Only the first character is sent; an empty parameter throws
                     // IndexOutOfRangeException.
-                    char desiredMode = actionParameters[0];
-                    Controller.SetTemperatureCompensationMode(desiredMode);
+                    Controller.SetTemperatureCompensationMode(actionParameters[0]);
                     break;
 
                 case "GetTempComp":
@@ -267,18 +260,15 @@ namespace ASCOM.DalroTix
                     break;
 
                 case "SetTempComp":
-                    bool enabled = Boolean.Parse(actionParameters);
-                    Controller.EnableTemperatureCompensation(enabled);
+                    Controller.EnableTemperatureCompensation(Boolean.Parse(actionParameters));
                     break;
 
                 case "GetDeviceType":
-                    char deviceType = Controller.DeviceType;
-                    retVal = deviceType.ToString(CultureInfo.InvariantCulture);
+                    retVal = Controller.DeviceType.ToString(CultureInfo.InvariantCulture);
                     break;
 
                 case "SetDeviceType":
-                    char newDeviceType = actionParameters[0];
-                    Controller.SetDeviceType(newDeviceType);
+                    Controller.SetDeviceType(actionParameters[0]);
                     break;
 
                 case "ResetToDefaults":
@@ -296,8 +286,7 @@ namespace ASCOM.DalroTix
                     break;
 
                 case "SetTempCompAtStart":
-                    bool enabledReset = Boolean.Parse(actionParameters);
-                    Controller.SetTemperatureCompensationModeAtStartup(enabledReset);
+                    Controller.SetTemperatureCompensationModeAtStartup(Boolean.Parse(actionParameters));
                     break;
 
                 case "GetTempCompAtStart":
@@ -347,8 +336,7 @@ namespace ASCOM.DalroTix
                     break;
 
                 case "GetLED":
-                    int retBrightness = SharedResources.GetGemini(InstanceID).GeminiInstance.HubController.HubConfiguration.LedBrightness;
-                    retVal = retBrightness.ToString();
+                    retVal = SharedResources.GetGemini(InstanceID).GeminiInstance.HubController.HubConfiguration.LedBrightness.ToString();
                     break;
 
                 case "Reboot":
@@ -358,7 +346,7 @@ namespace ASCOM.DalroTix
                 default:
                     // Reached only when a listed action has no case here, so the list and the
                     // switch must be kept in step.
-                    throw new DriverException("A supported action was requested but the driver does not implement it. Requested Action = " + actionName); ;
+                    throw new DriverException("A supported action was requested but the driver does not implement it. Requested Action = " + actionName);
             }
 
             return retVal;
@@ -451,8 +439,7 @@ namespace ASCOM.DalroTix
             get
             {
                 Version driverVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                string info = $"Gemini Focusing Rotator - Driver version {driverVersion.Major}.{driverVersion.Minor}.{driverVersion.Revision}";
-                return info;
+                return $"Gemini Focusing Rotator - Driver version {driverVersion.Major}.{driverVersion.Minor}.{driverVersion.Revision}";
             }
         }
 
@@ -462,8 +449,7 @@ namespace ASCOM.DalroTix
             get
             {
                 Version driverVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-                string driverInfo = string.Format(CultureInfo.InvariantCulture, "{0}.{1}", driverVersion.Major, driverVersion.Minor);
-                return driverInfo;
+                return string.Format(CultureInfo.InvariantCulture, "{0}.{1}", driverVersion.Major, driverVersion.Minor);
             }
         }
 
@@ -535,8 +521,7 @@ namespace ASCOM.DalroTix
             get
             {
                 EnsureConnected();
-                int maxPos = Controller.CurrentConfiguration.MaximumPosition;
-                return maxPos;
+                return Controller.CurrentConfiguration.MaximumPosition;
             }
         }
 
@@ -556,7 +541,7 @@ namespace ASCOM.DalroTix
             get
             {
                 EnsureConnected();
-                return (double)Controller.StepSizeInMicrons;
+                return Controller.StepSizeInMicrons;
             }
         }
 
@@ -590,7 +575,7 @@ namespace ASCOM.DalroTix
             get
             {
                 EnsureConnected();
-                return (bool)Controller.CurrentStatus.TemperatureProbeDetected;
+                return Controller.CurrentStatus.TemperatureProbeDetected;
             }
         }
 

@@ -151,14 +151,11 @@ namespace ASCOM.DalroTix
                     break;
 
                 case "GetBacklashCompSteps":
-                    int num = Controller.BacklashCompensationSteps;
-                    retVal = num.ToString(CultureInfo.InvariantCulture);
+                    retVal = Controller.BacklashCompensationSteps.ToString(CultureInfo.InvariantCulture);
                     break;
 
                 case "SetBacklashCompSteps":
-                    int value;
-                    value = Int32.Parse(actionParameters);
-                    Controller.SetBacklashCompensationSteps(value);
+                    Controller.SetBacklashCompensationSteps(Int32.Parse(actionParameters));
                     break;
 
                 case "GetBacklashCompEnabled":
@@ -166,8 +163,7 @@ namespace ASCOM.DalroTix
                     break;
 
                 case "SetBacklashCompEnabled":
-                    bool enabled = Boolean.Parse(actionParameters);
-                    Controller.SetBacklashCompensationMode(enabled);
+                    Controller.SetBacklashCompensationMode(Boolean.Parse(actionParameters));
                     break;
 
                 case "ForceHubDisconnect":
@@ -179,7 +175,7 @@ namespace ASCOM.DalroTix
                     break;
 
                 default:
-                    throw new DriverException("A supported action was requested but the driver does not implement it. Requested Action = " + actionName); ;
+                    throw new DriverException("A supported action was requested but the driver does not implement it. Requested Action = " + actionName);
             }
 
             return retVal;
@@ -220,8 +216,7 @@ namespace ASCOM.DalroTix
         {
             AssertConnected();
             // Relative moves use mechanical angles and wrap, for example 350 + 20 gives 10.
-            var newPos = NormalizeAngle(MechanicalPosition + deltaDegrees);
-            MoveMechanical(newPos);
+            MoveMechanical(NormalizeAngle(MechanicalPosition + deltaDegrees));
         }
 
         /// <inheritdoc />
@@ -286,8 +281,7 @@ namespace ASCOM.DalroTix
         {
             get
             {
-                string driverInfo = string.Format(CultureInfo.InvariantCulture, "{0}.{1}", assemblyVersion.Major, assemblyVersion.Minor);
-                return driverInfo;
+                return string.Format(CultureInfo.InvariantCulture, "{0}.{1}", assemblyVersion.Major, assemblyVersion.Minor);
             }
         }
 
@@ -321,7 +315,7 @@ namespace ASCOM.DalroTix
             get
             {
                 AssertConnected();
-                return (Controller.Moving || Controller.Homing);
+                return Controller.Moving || Controller.Homing;
             }
         }
 
@@ -417,10 +411,9 @@ namespace ASCOM.DalroTix
         public void MoveMechanical(float position)
         {
             AssertConnected();
-            var newAngle = NormalizeAngle(position);
             // The controller takes thousandths of a degree; the cast truncates, so 12.3456 sends
             // 12345.
-            Controller.MoveToRotator((int)(newAngle * 1000));
+            Controller.MoveToRotator((int)(NormalizeAngle(position) * 1000));
         }
 
         internal void ReadProfile()

@@ -536,9 +536,7 @@ namespace GeminiAlpaca.Pages
                 ComPorts.Clear();
                 // Every serial port name is kept here. The render step hides any name containing
                 // ttyAMA0 from the drop-down.
-                string[] ports = SerialPort.GetPortNames();
-
-                ComPorts.AddRange(ports);
+                ComPorts.AddRange(SerialPort.GetPortNames());
 
                 string currentSetting = SharedResources.GetConnectionString(0);
                 try
@@ -553,26 +551,24 @@ namespace GeminiAlpaca.Pages
                 IEnumerable<ConnectionDetials> NetworkAddresses = SearchNetworkForGeminiDevices();
                 Thread.Sleep(125);
 
-                var results = MicrochipUdpDiscovery.DetectedIPs;
-
-                foreach (var ip in results)
+                foreach (var ip in MicrochipUdpDiscovery.DetectedIPs)
                 {
                     // The reply text chooses the port: GEMINI maps to 9760 and OPTECWIFI to 9761.
                     // An endpoint already found by the name search is not added twice.
                     if (ip.Item2.Contains("GEMINI"))
                     {
-                        var a = new ConnectionDetials(ip.Item1.ToString(), 9760);
-                        if (!NetworkAddresses.Contains(a))
+                        var endpoint = new ConnectionDetials(ip.Item1.ToString(), 9760);
+                        if (!NetworkAddresses.Contains(endpoint))
                         {
-                            NetworkAddresses = NetworkAddresses.Concat(new ConnectionDetials[] { a });
+                            NetworkAddresses = NetworkAddresses.Concat(new ConnectionDetials[] { endpoint });
                         }
                     }
                     else if (ip.Item2.Contains("OPTECWIFI"))
                     {
-                        var a = new ConnectionDetials(ip.Item1.ToString(), 9761);
-                        if (!NetworkAddresses.Contains(a))
+                        var endpoint = new ConnectionDetials(ip.Item1.ToString(), 9761);
+                        if (!NetworkAddresses.Contains(endpoint))
                         {
-                            NetworkAddresses = NetworkAddresses.Concat(new ConnectionDetials[] { a });
+                            NetworkAddresses = NetworkAddresses.Concat(new ConnectionDetials[] { endpoint });
                         }
 
                     }
@@ -627,11 +623,8 @@ namespace GeminiAlpaca.Pages
 
         internal IEnumerable<ConnectionDetials> SearchNetworkForGeminiDevices()
         {
-            var host1 = GetIPsForGeminiHost("GEMINI", 9760);
-            var host2 = GetIPsForGeminiHost("OPTECWIFI", 9761);
-
             // Union drops endpoints that appear under both names.
-            return host1.Union(host2);
+            return GetIPsForGeminiHost("GEMINI", 9760).Union(GetIPsForGeminiHost("OPTECWIFI", 9761));
         }
 
         private IEnumerable<ConnectionDetials> GetIPsForGeminiHost(string netbiosName, int port)
